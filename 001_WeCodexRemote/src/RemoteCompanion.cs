@@ -47,7 +47,7 @@ public RemoteForm(bool startMinimized){
  // Closing only hides to the tray unless exiting is set. EnsureAgent runs off the UI thread
  // because it can sleep for up to 10 s. ready is set before the first refresh, because
  // RefreshStatus and Login return early without it.
- tray=new NotifyIcon{Icon=Icon,Text="WeCodex Remote",Visible=true};var m=new ContextMenuStrip();m.Items.Add("打开连接助手",null,(s,e)=>Restore());m.Items.Add("退出连接助手",null,async(s,e)=>await Exit());tray.ContextMenuStrip=m;tray.DoubleClick+=(s,e)=>Restore();FormClosing+=(s,e)=>{if(!exiting){e.Cancel=true;Hide();tray.ShowBalloonTip(1800,"WeCodex Remote","连接助手继续在后台运行。双击托盘图标可打开。",ToolTipIcon.Info);return;}if(timer!=null)timer.Stop();tray.Visible=false;tray.Dispose();};Load+=async(s,e)=>{if(minimized)Hide();try{await Task.Run(()=>EnsureAgent());ready=true;timer=new System.Windows.Forms.Timer();timer.Interval=2500;timer.Tick+=async(a,b)=>await RefreshStatus();timer.Start();await RefreshStatus();}catch{feedback.Text="本地助手启动失败，请确认程序已完整解压，端口3211未被占用。";login.Enabled=false;}};
+ tray=new NotifyIcon{Icon=Icon,Text="WeCodex Remote",Visible=true};var m=new ContextMenuStrip();m.Items.Add("打开连接助手",null,(s,e)=>Restore());m.Items.Add("退出连接助手",null,async(s,e)=>await Exit());tray.ContextMenuStrip=m;tray.DoubleClick+=(s,e)=>Restore();FormClosing+=(s,e)=>{if(!exiting){e.Cancel=true;Hide();tray.ShowBalloonTip(1800,"WeCodex Remote","连接助手继续在后台运行。双击托盘图标可打开。",ToolTipIcon.Info);return;}if(timer!=null)timer.Stop();tray.Visible=false;tray.Dispose();};Load+=async(s,e)=>{if(minimized)BeginInvoke(new Action(Hide));try{await Task.Run(()=>EnsureAgent());ready=true;timer=new System.Windows.Forms.Timer();timer.Interval=2500;timer.Tick+=async(a,b)=>await RefreshStatus();timer.Start();await RefreshStatus();}catch{feedback.Text="本地助手启动失败，请确认程序已完整解压，端口3211未被占用。";login.Enabled=false;}};
 }
 Label LabelAt(Control parent,string text,int x,int y,float size=9,bool bold=false){var l=new Label{Text=text,AutoSize=true,Location=new Point(x,y),Font=new Font(Font.FontFamily,size,bold?FontStyle.Bold:FontStyle.Regular),ForeColor=Color.FromArgb(40,67,50)};parent.Controls.Add(l);return l;}
 TextBox Input(Control parent,int x,int y,bool secret){var t=new TextBox{Location=new Point(x,y),Size=new Size(260,30),Font=new Font(Font.FontFamily,11),UseSystemPasswordChar=secret,MaxLength=128};parent.Controls.Add(t);return t;}
@@ -90,8 +90,8 @@ async Task RefreshStatus(){if(!ready||refreshing)return;refreshing=true;try{var 
  // The selected device id is saved before the list is cleared, so the selection survives each
  // rebuild.
  string selected=phones.SelectedItems.Count>0?(string)phones.SelectedItems[0].Tag:null;phones.BeginUpdate();phones.Items.Clear();
- // Every status other than "pending" is shown as approved.
- var grants=data["grants"] as System.Collections.IEnumerable;if(grants!=null)foreach(object row in grants){var item=row as Dictionary<string,object>;var lvi=new ListViewItem((string)item["name"]);lvi.SubItems.Add((string)item["status"]=="pending"?"等待批准":"已批准");lvi.Tag=(string)item["id"];phones.Items.Add(lvi);if((string)lvi.Tag==selected)lvi.Selected=true;}
+ // "pending" and "revoked" show as such, and every other status as approved.
+ var grants=data["grants"] as System.Collections.IEnumerable;if(grants!=null)foreach(object row in grants){var item=row as Dictionary<string,object>;var lvi=new ListViewItem((string)item["name"]);lvi.SubItems.Add((string)item["status"]=="pending"?"等待批准":((string)item["status"]=="revoked"?"已撤销":"已批准"));lvi.Tag=(string)item["id"];phones.Items.Add(lvi);if((string)lvi.Tag==selected)lvi.Selected=true;}
  phones.EndUpdate();
  }catch{relayLabel.Text="● 本地助手连接中断";} finally{refreshing=false;}}
 /// <summary>
@@ -100,9 +100,4 @@ async Task RefreshStatus(){if(!ready||refreshing)return;refreshing=true;try{var 
 /// </summary>
 async Task Exit(){if(MessageBox.Show("退出连接助手将断开手机访问。Codex 本身不会关闭。","退出",MessageBoxButtons.OKCancel)!=DialogResult.OK)return;exiting=true;try{await Task.Run(()=>Api("/shutdown",new{}));}catch{}Close();}
 }
-/// <summary>
-/// The mutex is scoped to the session, so a second launch in the same login exits silently.
-/// "/background" as the first argument starts hidden.
-/// </summary>
-static class Program{[STAThread]static void Main(string[] args){bool created;string name=@"Local\WeCodexRemoteSingleton";using(var mutex=new System.Threading.Mutex(true,name,out created)){if(!created)return;Application.EnableVisualStyles();Application.Run(new RemoteForm(args.Length>0&&args[0]=="/background"));}}}
 }
