@@ -13,9 +13,8 @@ using Xunit;
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// Runs WeCodexRemote.exe's Main with a data folder of its own, and
-/// drives the window it opens from the test's thread. Dispose exits from the tray, which stops the
-/// agent that the window started.
+/// Runs WeCodexRemote.exe's Main with a data folder of its own, waits until its agent answers, and
+/// drives its window from the test's thread. Dispose exits from the tray, which stops that agent.
 /// </summary>
 sealed class Client : IDisposable {
   public readonly string Data = Path.Combine(Path.GetTempPath(), "wcr-" + Guid.NewGuid().ToString("N"));
@@ -44,6 +43,7 @@ sealed class Client : IDisposable {
     Environment.SetEnvironmentVariable("XDG_DATA_HOME", Data);
     closed = Run("WeCodexRemote", true, (object)args);
     Form = Wait(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "RemoteForm"), "the window");
+    Shows("等待登录");
   }
 
   public static T Wait<T>(Func<T> probe, string what) {
@@ -86,11 +86,11 @@ sealed class Client : IDisposable {
   }
 
   /// <summary>Calls the agent as the relay or a bridge would, with the token from agent.json.</summary>
-  public string Agent(string route, object body) {
+  public void Agent(string route, object body) {
     var info = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(Data, "WeCodexRemote", "agent.json")));
     using (var web = new WebClient { Encoding = Encoding.UTF8 }) {
       web.Headers[HttpRequestHeader.Authorization] = "Bearer " + info["localToken"];
-      return web.UploadString("http://127.0.0.1:3211" + route, new JavaScriptSerializer().Serialize(body));
+      web.UploadString("http://127.0.0.1:3211" + route, new JavaScriptSerializer().Serialize(body));
     }
   }
 

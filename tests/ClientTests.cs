@@ -23,7 +23,6 @@ public class ClientTests {
   [Fact]
   public void MinimizedStartLeavesTheWindowHidden() {
     using (var client = new Client("--minimized")) {
-      client.Shows("等待登录");
       Assert.False(client.Ui(() => client.Form.Visible));
     }
   }
@@ -31,7 +30,6 @@ public class ClientTests {
   [Fact]
   public void LoginChecksTheInputsAndLocksThemOnceSignedIn() {
     using (var client = new Client()) {
-      client.Shows("等待登录");
       client.Ui(() => client.Find<CheckBox>("使用旧远程账号（原用户）").Checked = true);
       SignIn(client, "short", "Desk");
       client.Shows("请输入旧远程账号，密码至少12位。");
@@ -49,7 +47,6 @@ public class ClientTests {
   [Fact]
   public void PhonesAreApprovedAndRevoked() {
     using (var client = new Client()) {
-      client.Shows("等待登录");
       SignIn(client, "secret", "Desk");
       client.Shows("当前账号：alice");
       client.Agent("/request", new { deviceId = "phone-1", name = "Alice's phone" });
@@ -68,7 +65,6 @@ public class ClientTests {
   [Fact]
   public void LogoutSignsOutAndExitStopsTheAgent() {
     using (var client = new Client()) {
-      client.Shows("等待登录");
       SignIn(client, "secret", "Desk");
       client.Shows("当前账号：alice");
       client.Click("退出账号 / 关闭远程入口");
