@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
@@ -62,7 +61,7 @@ public class LaunchTests {
     Directory.CreateDirectory(Path.GetDirectoryName(app));
     File.Copy(Stub("codex", "ChatGPT.exe"), app);
     string root = Remember(data, app);
-    var launcher = Client.Run("CompatibilityLauncher", false, null);
+    var launcher = Client.Run("CompatibilityLauncher", true, null);
     // It asks for a complete install instead, and the test declines.
     Client.Press(DialogResult.Cancel);
     Assert.True(launcher.WaitOne(20000));
