@@ -73,9 +73,9 @@ sealed class Client : IDisposable {
   /// <summary>Clicks without waiting, as a click may open a modal box.</summary>
   public void Click(string button) { Form.BeginInvoke(new Action(() => Find<Button>(button).PerformClick())); }
 
-  /// <summary>Waits until a control, or a phone in the list, shows the text.</summary>
+  /// <summary>Waits until a control shows the text.</summary>
   public void Shows(string text) {
-    Wait(() => Ui(() => All(Form).Select(c => c.Text).Concat(Phones.Items.Cast<ListViewItem>().SelectMany(i => i.SubItems.Cast<ListViewItem.ListViewSubItem>().Select(s => s.Text))).Any(t => t.Contains(text))), text);
+    Wait(() => Ui(() => All(Form).Any(c => c.Text.Contains(text))), text);
   }
 
   public void ExitFromTray() {

@@ -44,18 +44,23 @@ public class ClientTests {
     }
   }
 
+  /// <summary>Waits until the first phone in the list has the status: "已批准" alone also matches a label.</summary>
+  static void PhoneShows(Client client, string status) {
+    Client.Wait(() => client.Ui(() => client.Phones.Items.Count > 0 && client.Phones.Items[0].SubItems[1].Text == status), status);
+  }
+
   [Fact]
   public void PhonesAreApprovedAndRevoked() {
     using (var client = new Client()) {
       SignIn(client, "secret", "Desk");
       client.Shows("当前账号：alice");
       client.Agent("/request", new { deviceId = "phone-1", name = "Alice's phone" });
-      client.Shows("等待批准");
+      PhoneShows(client, "等待批准");
       client.Ui(() => client.Phones.Items[0].Selected = true);
       client.Click("批准手机");
-      client.Shows("已批准");
+      PhoneShows(client, "已批准");
       client.Click("撤销授权");
-      client.Shows("已撤销");
+      PhoneShows(client, "已撤销");
       client.Ui(() => client.Phones.Items[0].Selected = false);
       client.Click("批准手机");
       client.Shows("请先选择一部手机。");
