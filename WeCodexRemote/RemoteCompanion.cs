@@ -18,7 +18,7 @@ readonly string data;
 string token="";bool exiting,refreshing,ready,minimized;
 JavaScriptSerializer json=new JavaScriptSerializer();
 NotifyIcon tray;System.Windows.Forms.Timer timer;
-TextBox username,password,computer,invite;CheckBox register,allow;Button login,logout,approve,revoke;Label relayLabel,codexLabel,accountLabel,feedback;ListView phones;Panel loginPanel;
+TextBox username,password,computer,code;CheckBox legacy,allow;Button login,logout,approve,revoke;Label relayLabel,codexLabel,accountLabel,feedback;ListView phones;Panel loginPanel;
 public RemoteForm(bool startMinimized){
  data=Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"WeCodexRemote");minimized=startMinimized;
  Text="WeCodex Remote · 电脑连接助手 · 0.2.0 r3";Size=new Size(900,700);MinimumSize=new Size(820,650);StartPosition=FormStartPosition.CenterScreen;
@@ -29,11 +29,11 @@ public RemoteForm(bool startMinimized){
  loginPanel=new Panel{Dock=DockStyle.Fill,BackColor=Color.White,Padding=new Padding(20),Margin=new Padding(0,0,16,0)};body.Controls.Add(loginPanel,0,0);
  var loginTitle=new Label{Text="登录 TokenFour 账号",Font=new Font(Font.FontFamily,15,FontStyle.Bold),AutoSize=true,Location=new Point(20,20)};loginPanel.Controls.Add(loginTitle);
  LabelAt(loginPanel,"用户名",20,66);username=Input(loginPanel,20,89,false);LabelAt(loginPanel,"账号密码",20,132);password=Input(loginPanel,20,155,true);LabelAt(loginPanel,"这台电脑的名称",20,198);computer=Input(loginPanel,20,221,false);computer.Text=Environment.MachineName;
- register=new CheckBox{Text="使用旧远程账号（原用户）",AutoSize=true,Location=new Point(20,265)};loginPanel.Controls.Add(register);
+ legacy=new CheckBox{Text="使用旧远程账号（原用户）",AutoSize=true,Location=new Point(20,265)};loginPanel.Controls.Add(legacy);
  Label codeLabel=LabelAt(loginPanel,"两步验证码（未开启可留空）",20,291);
- invite=Input(loginPanel,20,311,true);invite.Text="";
+ code=Input(loginPanel,20,311,true);code.Text="";
  // The code field is hidden in legacy mode but still sent, trimmed, with the login.
- register.CheckedChanged+=(s,e)=>{invite.Visible=codeLabel.Visible=!register.Checked;};
+ legacy.CheckedChanged+=(s,e)=>{code.Visible=codeLabel.Visible=!legacy.Checked;};
  allow=new CheckBox{Text="允许已批准的手机控制本机 Codex",AutoSize=false,Size=new Size(275,38),Location=new Point(20,350)};loginPanel.Controls.Add(allow);
  login=Btn("登录并连接",20,389,260,true);loginPanel.Controls.Add(login);login.Click+=async(s,e)=>await Login();
  logout=Btn("退出账号 / 关闭远程入口",20,440,260,false);loginPanel.Controls.Add(logout);logout.Enabled=false;logout.Click+=async(s,e)=>{if(MessageBox.Show("退出后此电脑将停止接受新的远程指令。Codex 当前任务仍会继续。","退出账号",MessageBoxButtons.OKCancel)==DialogResult.OK)await RunAction("/logout",new {});};
@@ -73,7 +73,7 @@ Dictionary<string,object> Api(string route,object body){using(var w=new WebClien
 /// success the button stays disabled and the next refresh decides its state. It is re-enabled here
 /// only on failure.
 /// </summary>
-async Task Login(){if(!ready)return;if(!allow.Checked){MessageBox.Show("请先确认允许已批准的手机连接这台电脑。","连接授权");return;}if(password.Text.Length<(register.Checked?12:1)||username.Text.Trim().Length==0){feedback.Text=register.Checked?"请输入旧远程账号，密码至少12位。":"请输入 TokenFour 用户名和密码。";return;}login.Enabled=false;var payload=new{username=username.Text.Trim(),password=password.Text,name=computer.Text.Trim(),mode=register.Checked?"legacy":"tokenfour",invite=invite.Text.Trim()};try{await Task.Run(()=>Api("/login",payload));password.Clear();invite.Clear();feedback.Text="连接成功。手机登录同一账号，点击请求连接。";await RefreshStatus();}catch(Exception error){feedback.Text=error.Message;login.Enabled=true;}}
+async Task Login(){if(!ready)return;if(!allow.Checked){MessageBox.Show("请先确认允许已批准的手机连接这台电脑。","连接授权");return;}if(password.Text.Length<(legacy.Checked?12:1)||username.Text.Trim().Length==0){feedback.Text=legacy.Checked?"请输入旧远程账号，密码至少12位。":"请输入 TokenFour 用户名和密码。";return;}login.Enabled=false;var payload=new{username=username.Text.Trim(),password=password.Text,name=computer.Text.Trim(),mode=legacy.Checked?"legacy":"tokenfour",invite=code.Text.Trim()};try{await Task.Run(()=>Api("/login",payload));password.Clear();code.Clear();feedback.Text="连接成功。手机登录同一账号，点击请求连接。";await RefreshStatus();}catch(Exception error){feedback.Text=error.Message;login.Enabled=true;}}
 async Task RunAction(string route,object payload){try{await Task.Run(()=>Api(route,payload));feedback.Text="操作已完成。";await RefreshStatus();}catch(Exception error){feedback.Text=error.Message;}}
 /// <summary>
 /// Each list item's Tag holds the device id sent to /grant.
@@ -86,7 +86,7 @@ async Task Grant(string status){if(phones.SelectedItems.Count==0){feedback.Text=
 /// </summary>
 async Task RefreshStatus(){if(!ready||refreshing)return;refreshing=true;try{var data=await Task.Run(()=>Api("/status",null));bool loggedIn=(bool)data["loggedIn"];bool relay=(bool)data["relayConnected"];bool codex=(bool)data["codexConnected"];relayLabel.Text="● 中转服务："+(loggedIn?(relay?"已连接":"连接中，请检查网络"):"等待登录");string bridgeError=data.ContainsKey("bridgeError")?data["bridgeError"] as string:null;var compat=data.ContainsKey("compatibility")?data["compatibility"] as Dictionary<string,object>:null;codexLabel.Text="● Codex："+(codex?(compat!=null&&(string)compat["mode"]=="managed-app-server"?"同进程实时连接":"旧版实时会话桥接已连接"):(bridgeError=="COMPATIBILITY_SETUP_REQUIRED"?"请用下方兼容启动入口打开":(bridgeError=="PROTOCOL_MISMATCH"?"版本通信不兼容，可只读记录":(bridgeError=="DESKTOP_ACCESS_DENIED"?"权限不一致，请使用同一用户及权限":"实时连接未建立，可尝试只读记录"))));accountLabel.Text=loggedIn?("当前账号："+(string)data["username"]+"\n电脑名称："+(string)data["name"]):"请登录与手机相同的账号。";bool currentClient=data.ContainsKey("clientRevision")&&Convert.ToInt32(data["clientRevision"])>=3;login.Enabled=!loggedIn&&currentClient;logout.Enabled=loggedIn;if(!currentClient)feedback.Text="旧助手仍在运行。请在方便时从托盘退出旧助手，再打开 r3；Codex 可保持运行。";
  // Account inputs stay locked while signed in, and the consent box is forced on to match.
- username.Enabled=password.Enabled=computer.Enabled=register.Enabled=invite.Enabled=allow.Enabled=!loggedIn;if(loggedIn)allow.Checked=true;
+ username.Enabled=password.Enabled=computer.Enabled=legacy.Enabled=code.Enabled=allow.Enabled=!loggedIn;if(loggedIn)allow.Checked=true;
  // The selected device id is saved before the list is cleared, so the selection survives each
  // rebuild.
  string selected=phones.SelectedItems.Count>0?(string)phones.SelectedItems[0].Tag:null;phones.BeginUpdate();phones.Items.Clear();
