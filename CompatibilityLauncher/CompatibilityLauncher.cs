@@ -68,7 +68,7 @@ internal class CompatibilityLauncher {
   /// Trailing backslashes are stripped because one before the closing quote would escape it when
   /// the command line is split. Embedded quotes are dropped for the same reason.
   /// </summary>
-  private static string Q(string value) { return "\""+value.TrimEnd('\\').Replace("\"","")+"\""; }
+  private static string Quote(string value) { return "\""+value.TrimEnd('\\').Replace("\"","")+"\""; }
 
   private static void Write(string file,object value) { File.WriteAllText(file,Json.Serialize(value),new UTF8Encoding(false)); }
 
@@ -114,8 +114,8 @@ internal class CompatibilityLauncher {
     string fingerprint; using(SHA256 sha=SHA256.Create()) fingerprint=BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(app+"|"+File.GetLastWriteTimeUtc(pathCli).Ticks+"|"+File.GetLastWriteTimeUtc(Path.Combine(resources,"app.asar")).Ticks))).Replace("-","").Substring(0,16);
     string versionDir=Path.Combine(root,fingerprint); Directory.CreateDirectory(versionDir);
     if (app.IndexOf("\\WindowsApps\\",StringComparison.OrdinalIgnoreCase)>=0) {
-      string copy=Path.Combine(versionDir,"desktop"),ok=Path.Combine(versionDir,"desktop.ready");
-      if(!File.Exists(ok)) {
+      string copy=Path.Combine(versionDir,"desktop"),marker=Path.Combine(versionDir,"desktop.ready");
+      if(!File.Exists(marker)) {
         if(MessageBox.Show("商店安装目录不能直接注入兼容启动环境。此入口会在本机保留一份当前版本的完整副本（约 2GB），不修改原安装。后续通过此入口使用副本；首次可能需要重新登录桌面应用。是否继续？","准备兼容启动",MessageBoxButtons.OKCancel)!=DialogResult.OK) return;
         label.Text="正在准备本机兼容副本，请稍候…";
         string source=Path.GetDirectoryName(app);
@@ -134,7 +134,7 @@ internal class CompatibilityLauncher {
           }
           // The marker is written only after every file is copied. An interrupted copy is redone
           // in full on the next run, overwriting partial files.
-          File.WriteAllText(ok,"complete");
+          File.WriteAllText(marker,"complete");
         });
       }
       app=Path.Combine(copy,Path.GetFileName(app)); pathCli=Path.Combine(copy,"resources","codex.exe");
@@ -146,7 +146,7 @@ internal class CompatibilityLauncher {
     Write(config,new { path=pathCli });
     Write(Path.Combine(versionDir,"shim.json"),new { node=Path.Combine(helper,"runtime","node.exe"), proxy=Path.Combine(helper,"bridge","managed","proxy.mjs"), config=config });
     ProcessStartInfo start=new ProcessStartInfo(app); start.UseShellExecute=false; start.WorkingDirectory=Path.GetDirectoryName(app);
-    if(!String.IsNullOrEmpty(profile)) start.Arguments="--user-data-dir="+Q(profile);
+    if(!String.IsNullOrEmpty(profile)) start.Arguments="--user-data-dir="+Quote(profile);
     start.EnvironmentVariables["CODEX_CLI_PATH"]=shim;
     start.EnvironmentVariables["WCR_LAUNCH_CONFIG"]=config;
     using(Process process=Process.Start(start)) {
