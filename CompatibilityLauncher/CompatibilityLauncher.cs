@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.IO.Compression;
 using System.Management;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;

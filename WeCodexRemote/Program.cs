@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using System.Web.Script.Serialization;
 using System.Windows.Forms;
 
 namespace WeCodexRemote {
@@ -8,10 +7,9 @@ namespace WeCodexRemote {
         [STAThread]
         private static void Main(string[] args) {
             bool createdNew;
-            string mutexName = "Local\\WeCodexRemoteClient";
             // The Local prefix limits the lock to this session, and the using block holds it until
             // Run returns.
-            using (Mutex mutex = new Mutex(true, mutexName, out createdNew)) {
+            using (Mutex mutex = new Mutex(true, "Local\\WeCodexRemoteClient", out createdNew)) {
                 if (!createdNew) {
                     MessageBox.Show("客户端已在运行。请从任务栏右下角的托盘图标打开。", "WeCodex Remote");
                     return;

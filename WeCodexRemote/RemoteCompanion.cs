@@ -7,7 +7,6 @@ using System.Net;
 using System.Text;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using System.Runtime.CompilerServices;
 using System.Web.Script.Serialization;
 
 namespace WeCodexRemote {
